@@ -10,6 +10,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
+[assembly: MelonInfo(typeof(WeatherMod.Mod), "Weather", "1.0.0", "WeatherMod")]
+
 namespace WeatherMod
 {
     public class Mod : MelonMod

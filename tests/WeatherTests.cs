@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using BoneLib.BoneMenu;
+using Example;
 using MelonLoader;
 using UnityEngine;
 using Xunit;
@@ -11,6 +13,42 @@ namespace WeatherMod.Tests
 {
     public class WeatherTests
     {
+        // A host started in a fresh folder, whose UserData/WeatherMod/ holds the given sound files.
+        private static Host Start(params (string Name, byte[] Bytes)[] sounds)
+        {
+            var dir = Directory.CreateTempSubdirectory("weather").FullName;
+            Directory.SetCurrentDirectory(dir);
+            Directory.CreateDirectory(SoundDir);
+            foreach (var (name, bytes) in sounds) File.WriteAllBytes(Path.Combine(SoundDir, name), bytes);
+            var host = new Host();
+            host.Start();
+            return host;
+        }
+
+        private static string SoundDir => Path.Combine(Directory.GetCurrentDirectory(), "UserData", "WeatherMod");
+
+        private static void Run(Host host, params string[] lines)
+        {
+            foreach (var line in lines) Assert.True(host.Run(line));
+        }
+
+        private static float Rate(string system) => Host.Part<ParticleSystem>(system).emission.rateOverTime.constantMax;
+
+        private static float Tilt(string system) => Host.Tilt(Host.Part<ParticleSystem>(system).transform.rotation * Vector3.forward);
+
+        [Fact]
+        public void HostLoadsTheModThroughMelonInfoAndRainFallsAboveTheCamera()
+        {
+            var host = Start();
+            Assert.Equal("Weather", host.Info.Name);
+            Assert.IsType<Mod>(host.Mod);
+
+            Run(host, "Rain on", "wait 0.2");
+            Assert.Equal(Camera.main.transform.position.y + 8f, GameObject.Find("WeatherRoot").transform.position.y, 4);
+            Assert.Equal(2800f, Rate("Rain"));
+            Assert.Equal(0f, Tilt("Rain"), 2);
+        }
+
         [Fact]
         public void InitialisedModPutsTheWeatherPageWithItsEntriesInOrder()
         {

@@ -276,6 +276,16 @@ namespace WeatherMod
                 if (_sunLights[i] != null) _sunLights[i].intensity = Mathf.Lerp(_sunOrig[i], _sunOrig[i] * 0.40f, b);
             }
 
+            if (_skyMat != null)
+            {
+                // The tints go toward the fog's grey and the exposure down as the sun's intensity goes; the
+                // copy is shown while b > 0 and the level's own material again at b = 0.
+                if (_hasTint) _skyMat.SetColor("_Tint", Color.Lerp(_origTint, grey, b));
+                if (_hasSkyTint) _skyMat.SetColor("_SkyTint", Color.Lerp(_origSkyTint, grey, b));
+                if (_hasExposure) _skyMat.SetFloat("_Exposure", Mathf.Lerp(_origExposure, _origExposure * 0.40f, b));
+                RenderSettings.skybox = b > 0f ? _skyMat : _origSky;
+            }
+
             ApplyWeatherVolume(b);
         }
 

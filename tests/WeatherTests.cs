@@ -61,5 +61,22 @@ namespace WeatherMod.Tests
             Assert.Equal(new[] { "Rain", "Snow", "Intensity", "Rain Volume", "Sky Darkness", "Wind", "Thunder", "Puddles",
                                  "Screen Droplets", "Snow Buildup" }, page.Elements.Select(e => e.ElementName));
         }
+
+        [Fact]
+        public void OvercastSkyShowsATintedCopyOfTheSkyboxAndGivesTheLevelsOwnBack()
+        {
+            var host = Start();
+            var tint = host.LevelSky.GetColor("_Tint");
+            Run(host, "Rain on", "wait 3");
+            var sky = RenderSettings.skybox;
+            Assert.NotSame(host.LevelSky, sky);
+            Assert.Equal(Color.Lerp(tint, new Color(0.50f, 0.54f, 0.58f), 0.7f), sky.GetColor("_Tint"));
+            Assert.Equal(1.3f * 0.58f, sky.GetFloat("_Exposure"), 4);
+
+            Run(host, "Rain off", "wait 3");
+            Assert.Same(host.LevelSky, RenderSettings.skybox);
+            Assert.Equal(tint, host.LevelSky.GetColor("_Tint"));
+            Assert.Equal(1.3f, host.LevelSky.GetFloat("_Exposure"));
+        }
     }
 }

@@ -78,5 +78,16 @@ namespace WeatherMod.Tests
             Assert.Equal(tint, host.LevelSky.GetColor("_Tint"));
             Assert.Equal(1.3f, host.LevelSky.GetFloat("_Exposure"));
         }
+
+        [Fact]
+        public void PackagedSoundsAreExtractedToAnEmptyUserDataFolder()
+        {
+            var host = Start();
+            Run(host, "Rain on", "wait 0.1");
+            Assert.True(File.Exists(Path.Combine(SoundDir, "rain.wav")));
+            Assert.True(File.Exists(Path.Combine(SoundDir, "thunder.wav")));
+            Assert.True(Host.Source("WeatherRain").isPlaying);
+            Assert.NotNull(Host.Source("WeatherThunder"));
+        }
     }
 }

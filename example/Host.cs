@@ -136,9 +136,9 @@ namespace Example
                 + ", _Exposure " + F(sky.GetFloat("_Exposure")));
             var volume = Part<Volume>("WeatherColorGrade");
             var components = volume?.profile.components;
+            var adjustments = components?.OfType<ColorAdjustments>().First();
             Say("colour grading: " + (volume == null ? "not built yet" : "weight " + F(volume.weight)
-                + ", post exposure " + F(components.OfType<ColorAdjustments>().First().postExposure.value)
-                + ", saturation " + F(components.OfType<ColorAdjustments>().First().saturation.value)
+                + ", post exposure " + F(adjustments.postExposure.value) + ", saturation " + F(adjustments.saturation.value)
                 + ", temperature " + F(components.OfType<WhiteBalance>().First().temperature.value)
                 + ", vignette " + F(components.OfType<Vignette>().First().intensity.value)));
             var flash = Part<Image>("Flash");

@@ -183,7 +183,8 @@ namespace WeatherMod
 
         private void Build()
         {
-            // The root comes first because every part below is parented to it.
+            // The root comes first because the parts below are parented to it; the puddles and the
+            // snow cover are not, as they lie on the ground and the root follows the camera.
             _root = new GameObject("WeatherRoot");
             _rain = MakeSystem("Rain", false);
             _snow = MakeSystem("Snow", true);
@@ -664,7 +665,6 @@ namespace WeatherMod
                     // The collider is removed at once so puddles never block the player or the
                     // raycasts.
                     if (col != null) UnityEngine.Object.DestroyImmediate(col);
-                    go.transform.SetParent(_root.transform, true);
                     go.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
                     go.transform.localScale = Vector3.zero;
                     var r = go.GetComponent<Renderer>();
@@ -741,7 +741,7 @@ namespace WeatherMod
                 var t = _puddlePool[slot];
                 // Raised 2 cm along the normal so the quad does not z-fight with the ground.
                 t.position = hit.point + hit.normal * 0.02f;
-                t.rotation = Quaternion.LookRotation(hit.normal) * Quaternion.Euler(90f, 0f, 0f);
+                t.rotation = Quaternion.FromToRotation(Vector3.up, hit.normal) * Quaternion.Euler(90f, 0f, 0f);
                 _puddleTarget[slot] = UnityEngine.Random.Range(0.6f, 2.2f);
                 t.localScale = Vector3.zero;
                 t.gameObject.SetActive(true);
@@ -862,7 +862,6 @@ namespace WeatherMod
                 go.name = "SnowBuildup";
                 var col = go.GetComponent<Collider>();
                 if (col != null) UnityEngine.Object.DestroyImmediate(col);
-                go.transform.SetParent(_root.transform, true);
                 go.transform.localScale = new Vector3(14f, 14f, 1f);
                 var r = go.GetComponent<Renderer>();
                 if (r != null)
@@ -902,7 +901,7 @@ namespace WeatherMod
                                                out var hit, 20f, ~0, QueryTriggerInteraction.Ignore))
             {
                 _snowPlane.position = hit.point + hit.normal * 0.01f;
-                _snowPlane.rotation = Quaternion.LookRotation(hit.normal) * Quaternion.Euler(90f, 0f, 0f);
+                _snowPlane.rotation = Quaternion.FromToRotation(Vector3.up, hit.normal) * Quaternion.Euler(90f, 0f, 0f);
             }
 
             float s = Mathf.Lerp(1f, 3f, _snowLevel);

@@ -75,6 +75,17 @@ namespace UnityEngine
                 right.X, right.Y, right.Z, 0f, up.X, up.Y, up.Z, 0f, f.X, f.Y, f.Z, 0f, 0f, 0f, 0f, 1f)));
         }
 
+        // The shortest turn from one direction to another; opposite directions turn half round a perpendicular axis.
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            var a = N.Vector3.Normalize(fromDirection.Num);
+            var b = N.Vector3.Normalize(toDirection.Num);
+            var axis = N.Vector3.Cross(a, b);
+            var w = 1f + N.Vector3.Dot(a, b);
+            if (w < 1e-6f) { axis = N.Vector3.Cross(a, MathF.Abs(a.X) < 0.9f ? N.Vector3.UnitX : N.Vector3.UnitY); w = 0f; }
+            return From(N.Quaternion.Normalize(new N.Quaternion(axis, w)));
+        }
+
         public static Quaternion Inverse(Quaternion q) => From(N.Quaternion.Inverse(q.Num));
         public static Quaternion operator *(Quaternion a, Quaternion b) => From(a.Num * b.Num);
         public static Vector3 operator *(Quaternion q, Vector3 v) => Vector3.From(N.Vector3.Transform(v.Num, q.Num));

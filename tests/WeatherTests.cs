@@ -240,8 +240,10 @@ namespace WeatherMod.Tests
             Run(host, "Rain on", "wait 10");
             var shown = Shown();
             Assert.NotEmpty(shown);
-            // The puddle made in rain's first frame, before WeatherRoot has risen above the camera, rises with it.
-            Assert.True(shown.Count(p => Math.Abs(p.position.y - 0.02f) < 1e-4f) >= shown.Length - 1);
+            // Each lies flat on the ground, facing up (a quad faces along its -Z), and stays there as the player climbs.
+            Camera.main.transform.position += Vector3.up * 2f;
+            Run(host, "wait 0.02");
+            Assert.All(shown, p => Assert.True(Math.Abs(p.position.y - 0.02f) < 1e-4f && (p.rotation * Vector3.forward).y < -0.999f));
             Run(host, "Rain off", "wait 5");
             Assert.Empty(Shown());
             Run(host, "Puddles off", "Rain on", "wait 10");
@@ -267,7 +269,10 @@ namespace WeatherMod.Tests
             Run(host, "Snow on", "wait 5");
             var cover = Host.Part<Renderer>("SnowBuildup");
             Assert.True(cover.gameObject.activeSelf);
+            Camera.main.transform.position += Vector3.up;
+            Run(host, "wait 0.02");
             Assert.Equal(0.01f, cover.transform.position.y, 4);
+            Assert.True((cover.transform.rotation * Vector3.forward).y < -0.999f);
             var (alpha, size) = (cover.material.color.a, cover.transform.localScale.x);
             Run(host, "wait 5");
             Assert.True(cover.material.color.a > alpha && cover.transform.localScale.x > size);

@@ -147,18 +147,18 @@ namespace Example
                 + (rumble.isPlaying ? "playing" : "silent") + ", volume " + F(rumble.volume) + ", pitch " + F(rumble.pitch)));
             var puddles = UnityEngine.Object.FindObjectsOfType<Transform>(true).Where(t => t.name == "Puddle").ToList();
             var shown = puddles.Where(t => t.gameObject.activeSelf).ToList();
-            Say("puddles: " + (puddles.Count == 0 ? "not built yet" : shown.Count + " shown, " + shown.Count(t => Up(t).y > 0.999f) + " lying flat"
+            Say("puddles: " + (puddles.Count == 0 ? "not built yet" : shown.Count + " shown, " + shown.Count(t => Facing(t).y > 0.999f) + " lying flat"
                 + string.Concat(shown.Select(t => ", size " + F(t.localScale.x) + " at height " + F(t.position.y)))));
             var drops = Part<Canvas>("WeatherDropletsCanvas");
             Say("screen drops: " + (drops == null ? "not built yet" : (drops.enabled ? "shown" : "hidden")
                 + ", first at " + Part<RectTransform>("Drop").anchoredPosition));
             var snow = Part<Renderer>("SnowBuildup");
             Say("snow cover: " + (snow == null ? "not built yet" : (snow.gameObject.activeSelf ? "shown" : "hidden")
-                + ", alpha " + F(snow.material.color.a) + ", size " + F(snow.transform.localScale.x) + ", facing " + Up(snow.transform)));
+                + ", alpha " + F(snow.material.color.a) + ", size " + F(snow.transform.localScale.x) + ", facing " + Facing(snow.transform)));
         }
 
         // The way a quad faces: along its -Z.
-        private static Vector3 Up(Transform quad) => quad.rotation * Vector3.forward * -1f;
+        public static Vector3 Facing(Transform quad) => quad.rotation * Vector3.forward * -1f;
 
         // A part of the weather by its object's name, shown or not.
         public static T Part<T>(string name) where T : Component =>

@@ -240,10 +240,10 @@ namespace WeatherMod.Tests
             Run(host, "Rain on", "wait 10");
             var shown = Shown();
             Assert.NotEmpty(shown);
-            // Each lies flat on the ground, facing up (a quad faces along its -Z), and stays there as the player climbs.
+            // Each lies flat on the ground, facing up, and stays there as the player climbs.
             Camera.main.transform.position += Vector3.up * 2f;
             Run(host, "wait 0.02");
-            Assert.All(shown, p => Assert.True(Math.Abs(p.position.y - 0.02f) < 1e-4f && (p.rotation * Vector3.forward).y < -0.999f));
+            Assert.All(shown, p => Assert.True(Math.Abs(p.position.y - 0.02f) < 1e-4f && Host.Facing(p).y > 0.999f));
             Run(host, "Rain off", "wait 5");
             Assert.Empty(Shown());
             Run(host, "Puddles off", "Rain on", "wait 10");
@@ -272,7 +272,7 @@ namespace WeatherMod.Tests
             Camera.main.transform.position += Vector3.up;
             Run(host, "wait 0.02");
             Assert.Equal(0.01f, cover.transform.position.y, 4);
-            Assert.True((cover.transform.rotation * Vector3.forward).y < -0.999f);
+            Assert.True(Host.Facing(cover.transform).y > 0.999f);
             var (alpha, size) = (cover.material.color.a, cover.transform.localScale.x);
             Run(host, "wait 5");
             Assert.True(cover.material.color.a > alpha && cover.transform.localScale.x > size);

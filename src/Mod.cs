@@ -536,17 +536,17 @@ namespace WeatherMod
             try
             {
                 // Usually a single flash with a decaying tail; sometimes two quick ones.
-                bool double_ = UnityEngine.Random.value < 0.25f;
+                bool doubleFlash = UnityEngine.Random.value < 0.25f;
 
                 if (_flashImage != null)
-                    _flashAlpha = double_ ? UnityEngine.Random.Range(0.85f, 1f) : UnityEngine.Random.Range(0.40f, 0.7f);
+                    _flashAlpha = doubleFlash ? UnityEngine.Random.Range(0.85f, 1f) : UnityEngine.Random.Range(0.40f, 0.7f);
 
-                if (double_) MelonCoroutines.Start(DoubleFlash());
+                if (doubleFlash) MelonCoroutines.Start(DoubleFlash());
 
                 // The bang takes a moment after the flash, further off when the flash is dim.
-                float delay = double_ ? UnityEngine.Random.Range(0.10f, 0.40f) : UnityEngine.Random.Range(0.6f, 2.2f);
-                float vol = double_ ? UnityEngine.Random.Range(0.9f, 1f) : UnityEngine.Random.Range(0.5f, 0.75f);
-                float pitch = double_ ? UnityEngine.Random.Range(0.95f, 1.05f) : UnityEngine.Random.Range(0.75f, 0.9f);
+                float delay = doubleFlash ? UnityEngine.Random.Range(0.10f, 0.40f) : UnityEngine.Random.Range(0.6f, 2.2f);
+                float vol = doubleFlash ? UnityEngine.Random.Range(0.9f, 1f) : UnityEngine.Random.Range(0.5f, 0.75f);
+                float pitch = doubleFlash ? UnityEngine.Random.Range(0.95f, 1.05f) : UnityEngine.Random.Range(0.75f, 0.9f);
                 MelonCoroutines.Start(PlayThunderAfterDelay(delay, vol, pitch));
             }
             catch (Exception ex)
@@ -828,26 +828,26 @@ namespace WeatherMod
 
         private Sprite MakeSoftCircleSprite()
         {
-            const int S = 32;
-            var tex = new Texture2D(S, S, TextureFormat.RGBA32, false);
-            var pixels = new Color32[S * S];
-            float rad = S / 2f;
-            for (int y = 0; y < S; y++)
+            const int size = 32;
+            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            var pixels = new Color32[size * size];
+            float radius = size / 2f;
+            for (int y = 0; y < size; y++)
             {
-                for (int x = 0; x < S; x++)
+                for (int x = 0; x < size; x++)
                 {
                     // The 0.5 offset measures from pixel centres, so the circle is symmetric.
-                    float dx = x - rad + 0.5f, dy = y - rad + 0.5f;
-                    float d = Mathf.Sqrt(dx * dx + dy * dy) / rad;
+                    float dx = x - radius + 0.5f, dy = y - radius + 0.5f;
+                    float d = Mathf.Sqrt(dx * dx + dy * dy) / radius;
                     // Alpha falls linearly from the centre to zero at the radius, so corner pixels
                     // are fully transparent.
                     byte a = (byte)(Mathf.Clamp01(1f - d) * 255f);
-                    pixels[y * S + x] = new Color32(255, 255, 255, a);
+                    pixels[y * size + x] = new Color32(255, 255, 255, a);
                 }
             }
             tex.SetPixels32(new Il2CppStructArray<Color32>(pixels));
             tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, S, S), new Vector2(0.5f, 0.5f));
+            return Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
         }
 
         // ---- Snow buildup ----
@@ -907,12 +907,12 @@ namespace WeatherMod
             float s = Mathf.Lerp(1f, 3f, _snowLevel);
             // Grows from 14 m to 42 m square as cover goes from 0 to 1.
             _snowPlane.localScale = new Vector3(14f * s, 14f * s, 1f);
-            var rr = _snowPlane.GetComponent<Renderer>();
-            if (rr != null)
+            var r = _snowPlane.GetComponent<Renderer>();
+            if (r != null)
             {
-                var c = rr.material.color;
+                var c = r.material.color;
                 c.a = _snowLevel * 0.9f;
-                rr.material.color = c;
+                r.material.color = c;
             }
         }
 

@@ -703,8 +703,7 @@ namespace WeatherMod
             {
                 var t = _puddlePool[i];
                 if (t == null) continue;
-                bool on = t.gameObject.activeSelf;
-                if (!on) continue;
+                if (!t.gameObject.activeSelf) continue;
                 float target = growing ? _puddleTarget[i] : 0f;
                 // Growth is 0.6 per second, so a 2.2 target takes about 3.7 s.
                 float s = Mathf.MoveTowards(t.localScale.x, target, dt * 0.6f);

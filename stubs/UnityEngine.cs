@@ -64,17 +64,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             From(N.Quaternion.CreateFromYawPitchRoll(y * Deg, x * Deg, z * Deg));
 
-        // Turns +Z to forward with +Y as near to up as it goes; when forward is along up, +X stays.
-        public static Quaternion LookRotation(Vector3 forward)
-        {
-            var f = N.Vector3.Normalize(forward.Num);
-            var right = N.Vector3.Cross(N.Vector3.UnitY, f);
-            right = right.LengthSquared() < 1e-12f ? N.Vector3.UnitX : N.Vector3.Normalize(right);
-            var up = N.Vector3.Cross(f, right);
-            return From(N.Quaternion.CreateFromRotationMatrix(new N.Matrix4x4(
-                right.X, right.Y, right.Z, 0f, up.X, up.Y, up.Z, 0f, f.X, f.Y, f.Z, 0f, 0f, 0f, 0f, 1f)));
-        }
-
         // The shortest turn from one direction to another; opposite directions turn half round a perpendicular axis.
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
